@@ -428,4 +428,47 @@ namespace VellaVan.App.Models
             }
         }
     }
+
+    /// <summary>
+    /// Every API answer comes in this shape. Status is "ok" on success; otherwise Message and Code
+    /// say why. ForceDisconnect and DisconnectReason ask the client to drop its tunnel.
+    /// </summary>
+    public sealed class ApiEnvelope<T>
+    {
+        [JsonPropertyName("status")]
+        public string Status { get; set; } = string.Empty;
+
+        [JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonPropertyName("code")]
+        public string? Code { get; set; }
+
+        [JsonPropertyName("data")]
+        public T? Data { get; set; }
+
+        [JsonPropertyName("force_disconnect")]
+        public bool ForceDisconnect { get; set; }
+
+        [JsonPropertyName("disconnect_reason")]
+        public string? DisconnectReason { get; set; }
+    }
+
+    public sealed class BootstrapLinks
+    {
+        [JsonPropertyName("site")]
+        public string? Site { get; set; }
+    }
+
+    /// <summary>
+    /// The device the backend has linked to a licence or a profile.
+    /// </summary>
+    public sealed class DeviceInfo
+    {
+        [JsonPropertyName("device_id")]
+        public string DeviceId { get; set; } = string.Empty;
+
+        [JsonPropertyName("device_name")]
+        public string DeviceName { get; set; } = string.Empty;
+    }
 }

@@ -193,3 +193,4 @@ public sealed class OpenVpnWebSocketRelayOptions
 
     public int ConnectTimeoutSeconds { get; set; } = 15;
 }
+public sealed class OpenVpnService { }

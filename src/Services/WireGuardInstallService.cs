@@ -49,3 +49,27 @@ public sealed class WireGuardTunnelStatus
     public string RawState { get; set; } = string.Empty;
     public string RawWgShow { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// Outcome of a tunnel operation. Diagnostics carries raw tool output for the log when there is
+/// any.
+/// </summary>
+public sealed class WireGuardOperationResult
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public string TunnelName { get; set; } = string.Empty;
+    public string ProfilePath { get; set; } = string.Empty;
+    public string Diagnostics { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// The keys are only set when Success is true; otherwise ErrorMessage says what failed.
+/// </summary>
+public sealed class WireGuardKeyPairResult
+{
+    public bool Success { get; set; }
+    public string ErrorMessage { get; set; } = string.Empty;
+    public string PrivateKey { get; set; } = string.Empty;
+    public string PublicKey { get; set; } = string.Empty;
+}

@@ -36,3 +36,26 @@ public sealed class RelayCommand : System.Windows.Input.ICommand
     /// </summary>
     public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
+
+/// <summary>
+/// RelayCommand with a parameter. A parameter that is not a T reaches the delegates as default.
+/// </summary>
+public sealed class RelayCommand<T> : System.Windows.Input.ICommand
+{
+    private readonly Action<T?> _execute;
+    private readonly Func<T?, bool>? _canExecute;
+
+    public RelayCommand(Action<T?> execute, Func<T?, bool>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    public event EventHandler? CanExecuteChanged;
+
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter is T value ? value : default) ?? true;
+
+    public void Execute(object? parameter) => _execute(parameter is T value ? value : default);
+
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+}

@@ -1,6 +1,3 @@
-using VellaVan.App.Commands;
-using VellaVan.App.Infrastructure;
-using VellaVan.App.Localization;
 using VellaVan.App.Models;
 using VellaVan.App.Services;
 using VellaVan.App.Utilities;

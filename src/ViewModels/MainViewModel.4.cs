@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using VellaVan.App.Models;
 using VellaVan.App.Services;
 using VellaVan.App.Utilities;
-using VellaVan.App.Views;
 using Application = System.Windows.Application;
 
 namespace VellaVan.App.ViewModels;

@@ -13,7 +13,6 @@ using System.Windows;
 using VellaVan.App.Models;
 using VellaVan.App.Services;
 using VellaVan.App.Utilities;
-using VellaVan.App.Views;
 
 namespace VellaVan.App.ViewModels
 {

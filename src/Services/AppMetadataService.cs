@@ -1,0 +1,5 @@
+namespace VellaVan.App.Services;
+
+public static class AppMetadataService
+{
+}

@@ -1,0 +1,5 @@
+namespace VellaVan.App.Services;
+
+public sealed class KillSwitchService
+{
+}
