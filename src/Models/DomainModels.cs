@@ -471,4 +471,13 @@ namespace VellaVan.App.Models
         [JsonPropertyName("device_name")]
         public string DeviceName { get; set; } = string.Empty;
     }
+
+    /// <summary>
+    /// The caller's address as the backend sees it.
+    /// </summary>
+    public sealed class PublicIpData
+    {
+        [JsonPropertyName("ip")]
+        public string Ip { get; set; } = string.Empty;
+    }
 }
