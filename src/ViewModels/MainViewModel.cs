@@ -220,7 +220,7 @@ public sealed partial class MainViewModel : ObservableObject
         // lambda, and DispatcherTimer does not wait for it to finish. The *TickInProgress flags
         // are what stop overlapping runs.
         _heartbeatTimer.Interval = GetActiveHeartbeatInterval();
-        _heartbeatTimer.Tick += async (_, _) => await HeartbeatTickAsync();
+        _heartbeatTimer.Tick += async (_, _) => await TickHeartbeatAsync();
 
         _durationTimer.Interval = TimeSpan.FromSeconds(1);
         // This runs every second so the duration text and the licence countdown refresh on screen.
