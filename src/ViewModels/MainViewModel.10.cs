@@ -387,6 +387,8 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         _unprotectedNetworkDisconnectInProgress = true;
+        var wasBusy = IsBusy;
+        IsBusy = true;
         try
         {
             ClientLogService.Info("MainViewModel", $"VPN state changed: Connected -> WaitingForNetwork. Reason={reason}; Server={server.Id}; Transport={transport}.");
@@ -412,6 +414,7 @@ public sealed partial class MainViewModel : ObservableObject
         finally
         {
             _unprotectedNetworkDisconnectInProgress = false;
+            IsBusy = wasBusy;
         }
     }
 
@@ -531,6 +534,10 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         _handlingTunnelLoss = true;
+        // Busy keeps the user's disconnect out until the recovery state is set; a disconnect in the
+        // middle would be undone by the recovery armed afterwards.
+        var wasBusy = IsBusy;
+        IsBusy = true;
         try
         {
             var transport = string.IsNullOrWhiteSpace(_activeTransportType) ? ResolveTransportType(SelectedServer) : _activeTransportType;
@@ -589,6 +596,7 @@ public sealed partial class MainViewModel : ObservableObject
         finally
         {
             _handlingTunnelLoss = false;
+            IsBusy = wasBusy;
         }
     }
 
@@ -763,7 +771,9 @@ public sealed partial class MainViewModel : ObservableObject
             HandleNetworkRestored("poll");
         }
 
-        var protectedRetryMissing = _isProtectedRecoveryActive && !HasActiveTunnel
+        // A tunnel kept up without a session and without the heartbeat (session/start failed under
+        // the kill switch while the network was down) also needs the retry, which starts the heartbeat.
+        var protectedRetryMissing = _isProtectedRecoveryActive && (!HasActiveTunnel || !_heartbeatTimer.IsEnabled)
             && _protectedRecoveryNextRetryAtUtc is null && !_protectedRecoveryBackgroundRetryInProgress;
         if (protectedRetryMissing && !_isSystemSuspending)
         {

@@ -337,15 +337,19 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
+        // Dropped before the await, so an allowlist refresh that runs meanwhile does not put the
+        // firewall back up after it is lifted.
+        bool wasActive = _killSwitchActiveForSession;
+        _killSwitchActiveForSession = false;
         KillSwitchOperationResult result = await _killSwitchService.DeactivateAsync(reason);
         if (result.Success)
         {
-            _killSwitchActiveForSession = false;
             _killSwitchEndpointCandidates.Clear();
             ClientLogService.Info("KillSwitch", $"Kill switch lifted after connect failure; reason={reason}");
         }
         else
         {
+            _killSwitchActiveForSession = wasActive;
             ClientLogService.Warn("KillSwitch", $"Kill switch could not be lifted after connect failure; reason={reason}; message={result.Message}");
         }
     }
@@ -607,14 +611,17 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (rollbackKillSwitch && (_killSwitchActiveForSession || IsKillSwitchEnabled))
         {
+            // Dropped before the await, as in DeactivateKillSwitchAfterConnectFailureAsync.
+            bool wasActive = _killSwitchActiveForSession;
+            _killSwitchActiveForSession = false;
             KillSwitchOperationResult result = await _killSwitchService.DeactivateAsync("clear connection state");
             if (result.Success)
             {
-                _killSwitchActiveForSession = false;
                 _killSwitchEndpointCandidates.Clear();
             }
             else
             {
+                _killSwitchActiveForSession = wasActive;
                 ClientLogService.Warn("KillSwitch", "Kill switch could not be lifted while clearing connection state. Message=" + result.Message);
             }
         }
@@ -690,6 +697,8 @@ public sealed partial class MainViewModel : ObservableObject
         IsBusy = true;
         try
         {
+            // Read before recovery ends, which clears the recovery transport.
+            string transport = !string.IsNullOrWhiteSpace(_activeTransportType) ? _activeTransportType : _protectedRecoveryTransportType;
             // Recovery ends first so no timer starts a reconnect while the tunnel comes down.
             if (_isProtectedRecoveryActive)
             {
@@ -706,15 +715,13 @@ public sealed partial class MainViewModel : ObservableObject
             _durationTimer.Stop();
             _transportWatchdogTimer.Stop();
 
-            string transport = !string.IsNullOrWhiteSpace(_activeTransportType) ? _activeTransportType : _protectedRecoveryTransportType;
             string token = SessionToken;
             // With the kill switch holding and no tunnel, the backend is out of reach: the stop is
-            // queued and sent once the firewall is lifted below.
-            bool stopQueuedBehindKillSwitch = false;
-            if (!string.IsNullOrWhiteSpace(token) && !HasActiveTunnel && _killSwitchActiveForSession)
+            // queued and sent once the firewall is lifted below, with any queued at tunnel loss.
+            bool stopQueuedBehindKillSwitch = !HasActiveTunnel && _killSwitchActiveForSession;
+            if (!string.IsNullOrWhiteSpace(token) && stopQueuedBehindKillSwitch)
             {
                 AddPendingSessionStop(token, "manual disconnect while kill switch holds");
-                stopQueuedBehindKillSwitch = true;
             }
             else if (!string.IsNullOrWhiteSpace(token))
             {
