@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Security;
 using System.Text;
@@ -37,7 +36,7 @@ public sealed class AutoStartService
 
         var result = RunSchtasks("/Delete", "/TN", AutoStartTaskName, "/F");
         if (result.ExitCode != 0)
-            throw new InvalidOperationException($"schtasks /Delete failed ({result.ExitCode}): {result.Output.Trim()}");
+            throw new InvalidOperationException($"schtasks /Delete failed ({result.ExitCode}): {result.CombinedOutput}");
 
         ClientLogService.Info("AutoStart", "Autostart task removed.");
     }
@@ -66,7 +65,7 @@ public sealed class AutoStartService
         var existing = RunSchtasks("/Query", "/TN", taskName, "/XML");
         if (existing.ExitCode == 0)
         {
-            var xml = existing.Output.Replace("\0", string.Empty);
+            var xml = existing.StdOut.Replace("\0", string.Empty);
             if (xml.Contains($"<Command>{command}</Command>", StringComparison.OrdinalIgnoreCase)
                 && xml.Contains($"<Arguments>{escapedArguments}</Arguments>", StringComparison.OrdinalIgnoreCase)
                 && xml.Contains("<RunLevel>HighestAvailable</RunLevel>", StringComparison.OrdinalIgnoreCase))
@@ -123,7 +122,7 @@ public sealed class AutoStartService
             File.WriteAllText(xmlPath, taskXml, Encoding.Unicode);
             var result = RunSchtasks("/Create", "/TN", taskName, "/XML", xmlPath, "/F");
             if (result.ExitCode != 0)
-                throw new InvalidOperationException($"schtasks /Create failed ({result.ExitCode}): {result.Output.Trim()}");
+                throw new InvalidOperationException($"schtasks /Create failed ({result.ExitCode}): {result.CombinedOutput}");
         }
         finally
         {
@@ -139,41 +138,17 @@ public sealed class AutoStartService
         ClientLogService.Info("AutoStart", $"Scheduled task created or updated; task={taskName}; command={executablePath} {arguments}");
     }
 
-    private static (int ExitCode, string Output) RunSchtasks(params string[] arguments)
+    private static WireGuardService.ProcessExecutionResult RunSchtasks(params string[] arguments)
     {
-        using var process = new Process
-        {
-            StartInfo = new ProcessStartInfo
-            {
-                // The full path keeps an elevated process from picking up another schtasks on PATH.
-                FileName = Path.Combine(Environment.SystemDirectory, "schtasks.exe"),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            }
-        };
-
-        foreach (var argument in arguments)
-            process.StartInfo.ArgumentList.Add(argument);
-
-        process.Start();
-        // Both pipes are drained while waiting; a task's XML can be larger than the pipe buffer.
-        var stdOutTask = process.StandardOutput.ReadToEndAsync();
-        var stdErrTask = process.StandardError.ReadToEndAsync();
-        if (!process.WaitForExit(SchtasksTimeoutMs))
-        {
-            try
-            {
-                process.Kill(true);
-            }
-            catch
-            {
-            }
-
+        // The full path keeps an elevated process from picking up another schtasks on PATH. The
+        // async runner drains both pipes while waiting (a task's XML can be larger than the pipe
+        // buffer) and does not resume on the caller's context, so blocking on it here is safe.
+        var result = WireGuardService.RunProcessAsync(Path.Combine(Environment.SystemDirectory, "schtasks.exe"), arguments, SchtasksTimeoutMs)
+            .GetAwaiter().GetResult();
+        // A hung schtasks must not read as "no such task" (IsEnabled, the query before /Create).
+        if (result.ExitCode == -1 && result.StdErr.EndsWith("Timed out.", StringComparison.Ordinal))
             throw new TimeoutException("schtasks " + string.Join(' ', arguments) + " timed out.");
-        }
 
-        return (process.ExitCode, stdOutTask.GetAwaiter().GetResult() + stdErrTask.GetAwaiter().GetResult());
+        return result;
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -128,7 +127,7 @@ public sealed class KillSwitchService
                 if (profiles is null)
                     return Fail("Kill switch not activated: the firewall profiles could not be read.");
 
-                state = new KillSwitchState { Profiles = profiles, ActivatedAtUtc = DateTimeOffset.UtcNow };
+                state = new KillSwitchState { Profiles = profiles };
                 ClientLogService.Info("KillSwitch", "Previous firewall policy recorded: " + string.Join("; ", profiles.Select(p => $"{p.Name} enabled={p.Enabled} outbound={p.DefaultOutboundAction}")));
             }
 
@@ -170,7 +169,7 @@ public sealed class KillSwitchService
 
             var result = await RunPowerShellAsync(script.ToString()).ConfigureAwait(false);
             if (result.ExitCode != 0)
-                return Fail($"Kill switch activation failed ({result.ExitCode}): {result.Output.Trim()}");
+                return Fail($"Kill switch activation failed ({result.ExitCode}): {result.CombinedOutput}");
 
             state.RuleNames = newNames.Union(keptNames).ToList();
             SaveState(state);
@@ -221,7 +220,7 @@ public sealed class KillSwitchService
                 + $"New-NetFirewallRule -Name '{TunnelRuleName}' -DisplayName '{TunnelRuleName}' -Direction Outbound -Action Allow -LocalAddress {string.Join(",", addresses.Select(a => $"'{a}'"))} | Out-Null";
             var result = await RunPowerShellAsync(script).ConfigureAwait(false);
             if (result.ExitCode != 0)
-                return Fail($"Kill switch tunnel rule failed ({result.ExitCode}): {result.Output.Trim()}");
+                return Fail($"Kill switch tunnel rule failed ({result.ExitCode}): {result.CombinedOutput}");
 
             ClientLogService.Info("KillSwitch", "Tunnel address allowed: " + string.Join(",", addresses));
             return Ok("Tunnel address allowed.");
@@ -274,7 +273,7 @@ public sealed class KillSwitchService
             if (result.ExitCode != 0)
             {
                 // The state file stays, so a later Deactivate or the next logon can try again.
-                return Fail($"{operation} failed ({result.ExitCode}): {result.Output.Trim()}");
+                return Fail($"{operation} failed ({result.ExitCode}): {result.CombinedOutput}");
             }
 
             File.Delete(_statePath);
@@ -330,7 +329,7 @@ public sealed class KillSwitchService
         var result = await RunPowerShellAsync(
             "Get-NetFirewallProfile -Profile Domain,Private,Public | ForEach-Object { '{0}|{1}|{2}' -f $_.Name, $_.Enabled, $_.DefaultOutboundAction }")
             .ConfigureAwait(false);
-        var profiles = result.Output
+        var profiles = result.StdOut
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(line => line.Split('|'))
             .Where(parts => parts.Length == 3)
@@ -338,7 +337,7 @@ public sealed class KillSwitchService
             .ToList();
         if (result.ExitCode != 0 || profiles.Count != ProfileNames.Length || !profiles.All(IsValid))
         {
-            ClientLogService.Warn("KillSwitch", $"Firewall profiles could not be read ({result.ExitCode}): {result.Output.Trim()}");
+            ClientLogService.Warn("KillSwitch", $"Firewall profiles could not be read ({result.ExitCode}): {result.CombinedOutput}");
             return null;
         }
 
@@ -402,56 +401,22 @@ public sealed class KillSwitchService
         return new KillSwitchOperationResult { Success = false, Message = message };
     }
 
-    private static async Task<(int ExitCode, string Output)> RunPowerShellAsync(string script)
+    private static Task<WireGuardService.ProcessExecutionResult> RunPowerShellAsync(string script)
     {
-        using var process = new Process
-        {
-            StartInfo = new ProcessStartInfo
-            {
-                // The full path keeps an elevated process from picking up another powershell on PATH.
-                FileName = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe"),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            }
-        };
-
         // -EncodedCommand spares the script from command-line quoting; a failing cmdlet stops the
-        // script with a non-zero exit code.
+        // script with a non-zero exit code. The full path keeps an elevated process from picking up
+        // another powershell on PATH.
         var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes("$ErrorActionPreference = 'Stop'" + Environment.NewLine + script));
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-EncodedCommand", encoded })
-            process.StartInfo.ArgumentList.Add(argument);
-
-        process.Start();
-        var stdOutTask = process.StandardOutput.ReadToEndAsync();
-        var stdErrTask = process.StandardError.ReadToEndAsync();
-        using var cts = new CancellationTokenSource(PowerShellTimeoutMs);
-        try
-        {
-            await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            try
-            {
-                process.Kill(true);
-            }
-            catch
-            {
-            }
-
-            return (-1, "PowerShell timed out.");
-        }
-
-        return (process.ExitCode, await stdOutTask.ConfigureAwait(false) + await stdErrTask.ConfigureAwait(false));
+        return WireGuardService.RunProcessAsync(
+            Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe"),
+            new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-EncodedCommand", encoded },
+            PowerShellTimeoutMs);
     }
 
     internal sealed class KillSwitchState
     {
         public List<FirewallProfileState> Profiles { get; set; } = new();
         public List<string> RuleNames { get; set; } = new();
-        public DateTimeOffset ActivatedAtUtc { get; set; }
     }
 
     internal sealed class FirewallProfileState

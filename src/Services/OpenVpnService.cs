@@ -817,15 +817,15 @@ public sealed class OpenVpnService
             "ForEach-Object { \"$($_.Name)`t$($_.InterfaceDescription)`t$($_.Status)`t$($_.MacAddress)`t$($_.ifIndex)\" }";
         try
         {
-            var (exitCode, output) = await RunProcessAsync(
+            var result = await WireGuardService.RunProcessAsync(
                 "powershell.exe",
                 new[] { "-NoProfile", "-NonInteractive", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(script)) },
                 20000).ConfigureAwait(false);
-            if (exitCode != 0)
-                return new OpenVpnTapAdapterQueryResult { Success = false, Diagnostics = $"exit={exitCode}; output={output.Trim()}" };
+            if (result.ExitCode != 0)
+                return new OpenVpnTapAdapterQueryResult { Success = false, Diagnostics = $"exit={result.ExitCode}; output={result.CombinedOutput}" };
 
             var adapters = new List<OpenVpnTapAdapterInfo>();
-            foreach (var line in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var line in result.StdOut.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var fields = line.Split('\t');
                 if (fields.Length < 5)
@@ -956,39 +956,6 @@ public sealed class OpenVpnService
         {
             return -1;
         }
-    }
-
-    private static async Task<(int ExitCode, string Output)> RunProcessAsync(string fileName, IEnumerable<string> arguments, int timeoutMs)
-    {
-        using var process = new Process
-        {
-            StartInfo = new ProcessStartInfo
-            {
-                FileName = fileName,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            }
-        };
-        foreach (var arg in arguments)
-            process.StartInfo.ArgumentList.Add(arg);
-
-        process.Start();
-        var stdOutTask = process.StandardOutput.ReadToEndAsync();
-        var stdErrTask = process.StandardError.ReadToEndAsync();
-        using var cts = new CancellationTokenSource(timeoutMs);
-        try
-        {
-            await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(true); } catch { }
-            return (-1, await stdOutTask.ConfigureAwait(false) + "\nTimed out.");
-        }
-
-        return (process.ExitCode, await stdOutTask.ConfigureAwait(false) + await stdErrTask.ConfigureAwait(false));
     }
 }
 

@@ -981,7 +981,7 @@ public sealed class WireGuardService
         }
     }
 
-    private readonly record struct ProcessExecutionResult(
+    internal readonly record struct ProcessExecutionResult(
         int ExitCode,
         string StdOut,
         string StdErr)
@@ -1542,7 +1542,7 @@ public sealed class WireGuardService
         return new ProcessExecutionResult(process.ExitCode, stdOut, stdErr);
     }
 
-    private static async Task<ProcessExecutionResult> RunProcessAsync(
+    internal static async Task<ProcessExecutionResult> RunProcessAsync(
         string fileName,
         IEnumerable<string> arguments,
         int timeoutMs)
