@@ -76,7 +76,7 @@ public sealed class LocalizationService
         ("unprotected_network_lost_disconnected", "Сеть пропала, VPN отключен", "Network lost, the VPN is disconnected"),
         ("update_available_message", "Доступна новая версия {0}. Обновить сейчас?", "Version {0} is available. Update now?"),
         ("update_available_title", "Доступно обновление", "Update available"),
-        ("update_program", "Обновить", "Update"),
+        ("update_program", "Обновить программу", "Update"),
         ("update_required_message", "Эта версия больше не поддерживается. Установите обновление, чтобы продолжить", "This version is no longer supported. Install the update to continue"),
         ("update_required_title", "Требуется обновление", "Update required"),
         ("vip_left", "VIP: осталось {0}", "VIP: {0} left"),
