@@ -143,17 +143,9 @@ public sealed partial class MainViewModel : ObservableObject
         // Busy keeps a second exit click out while the disconnect runs.
         await RunBusyAsync(async () =>
         {
-            if (_isUnprotectedAutoReconnectWaiting)
-            {
-                CancelUnprotectedAutoReconnect("exit program");
-            }
-
             // The session is stopped with the backend and the kill switch lifted while the app
             // can still wait for it; App's exit cleanup only catches what is left after this.
-            if (HasActiveTunnel || _isProtectedRecoveryActive || _killSwitchActiveForSession)
-            {
-                await DisconnectInternalAsync();
-            }
+            await TearDownConnectionAsync("exit program");
 
             await SaveConfigAsync();
         });
@@ -532,17 +524,9 @@ public sealed partial class MainViewModel : ObservableObject
     {
         ClientLogService.Warn("MainViewModel", $"Licence state reset to activation. Message={NormalizeLogValue(message)}");
 
-        if (_isUnprotectedAutoReconnectWaiting)
-        {
-            CancelUnprotectedAutoReconnect("license reset");
-        }
-
         // A licence the backend no longer knows cannot keep a tunnel, a session or a held kill
         // switch.
-        if (HasActiveTunnel || _isProtectedRecoveryActive || _killSwitchActiveForSession || IsBackendSessionActive)
-        {
-            await DisconnectInternalAsync();
-        }
+        await TearDownConnectionAsync("license reset");
 
         _hasActiveLicense = false;
         IsConnectionTemporarilyLimited = false;
@@ -581,19 +565,28 @@ public sealed partial class MainViewModel : ObservableObject
         await PersistRuntimeAsync();
     }
 
-    private async Task ForceLocalDisconnectAsync(string? reason, string message)
+    /// <summary>
+    /// Ends an auto-reconnect wait and whatever is left of a connection: tunnel, backend session,
+    /// protected recovery or a held kill switch.
+    /// </summary>
+    private async Task TearDownConnectionAsync(string reason)
     {
-        ClientLogService.Warn("MainViewModel", $"Disconnecting because the server ordered it. Reason={NormalizeLogValue(reason)}; Message={NormalizeLogValue(message)}");
-
         if (_isUnprotectedAutoReconnectWaiting)
         {
-            CancelUnprotectedAutoReconnect("server forced disconnect");
+            CancelUnprotectedAutoReconnect(reason);
         }
 
         if (HasActiveTunnel || _isProtectedRecoveryActive || _killSwitchActiveForSession || IsBackendSessionActive)
         {
             await DisconnectInternalAsync();
         }
+    }
+
+    private async Task ForceLocalDisconnectAsync(string? reason, string message)
+    {
+        ClientLogService.Warn("MainViewModel", $"Disconnecting because the server ordered it. Reason={NormalizeLogValue(reason)}; Message={NormalizeLogValue(message)}");
+
+        await TearDownConnectionAsync("server forced disconnect");
 
         StatusMessage = message;
         RecomputePresentation();
