@@ -39,7 +39,15 @@ public sealed class TransportInfo
     public Dictionary<string, object?> Config
     {
         get => _config;
-        set => _config = value ?? new Dictionary<string, object?>();
+        set
+        {
+            // Merged rather than replaced: the deserializer sets a fresh dictionary here, and the
+            // older fields read before "config" have already folded their keys in.
+            foreach (var pair in value ?? new Dictionary<string, object?>())
+            {
+                _config[pair.Key] = pair.Value;
+            }
+        }
     }
 
     /// <summary>

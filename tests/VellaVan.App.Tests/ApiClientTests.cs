@@ -103,6 +103,23 @@ public sealed class ApiClientTests
         Assert.Equal(AppMetadataService.CurrentVersion, root.GetProperty("app_version").GetString());
     }
 
+    [Fact]
+    public async Task ProfileAnswer_KeepsOlderTransportFieldsThatComeBeforeConfig()
+    {
+        const string answer = """
+            {"status":"ok","data":{"transport":{"transport_code":"openvpn_tcp","bind_host":"relay.example",
+             "transport_config_json":"{\"ws_path\":\"/tunnel\"}","config":{"port":443}}}}
+            """;
+        using var server = new LoopbackServer(200, answer);
+        var config = new ClientConfig { PrimaryApiBaseUrl = server.BaseUrl, FallbackApiBaseUrls = [] };
+
+        var envelope = await new ApiClient().GetVpnProfileAsync(config, "VV-KEY-1", 7, "openvpn_tcp", null, null);
+
+        var transport = envelope.Data!.Transport;
+        Assert.Equal("openvpn_tcp", transport.Type);
+        Assert.Equal(["bind_host", "ws_path", "port"], transport.Config.Keys);
+    }
+
     private static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
