@@ -1,4 +1,6 @@
 using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text.Json;
 using VellaVan.App.Models;
 
@@ -66,6 +68,7 @@ public sealed class RuntimeStateService
     {
         Directory.CreateDirectory(DataDirectory);
         Directory.CreateDirectory(ProfilesDirectory);
+        RestrictToAdministrators(ProfilesDirectory);
         // UpdatedAt is stamped on the caller's object, so the caller sees the save time as well.
         state.UpdatedAt = DateTimeOffset.UtcNow;
 
@@ -88,6 +91,10 @@ public sealed class RuntimeStateService
         // values; it changes the caller's state object in place.
         NormalizeStateForPersistence(state);
         var json = JsonSerializer.Serialize(state, JsonOptions);
+        // The state holds the same profile, so its file is restricted before the text goes in.
+        if (!File.Exists(StatePath))
+            await File.WriteAllTextAsync(StatePath, string.Empty).ConfigureAwait(false);
+        RestrictToAdministrators(StatePath);
         await File.WriteAllTextAsync(StatePath, json).ConfigureAwait(false);
     }
 
@@ -98,6 +105,7 @@ public sealed class RuntimeStateService
     {
         Directory.CreateDirectory(DataDirectory);
         Directory.CreateDirectory(ProfilesDirectory);
+        RestrictToAdministrators(ProfilesDirectory);
         state.UpdatedAt = DateTimeOffset.UtcNow;
 
         var profile = state.LastProfile?.WgProfile;
@@ -112,6 +120,9 @@ public sealed class RuntimeStateService
 
         NormalizeStateForPersistence(state);
         var json = JsonSerializer.Serialize(state, JsonOptions);
+        if (!File.Exists(StatePath))
+            File.WriteAllText(StatePath, string.Empty);
+        RestrictToAdministrators(StatePath);
         File.WriteAllText(StatePath, json);
     }
 
@@ -162,6 +173,35 @@ public sealed class RuntimeStateService
             return;
         var token = sessionToken.Trim();
         state.PendingSessionStops.RemoveAll(x => string.Equals(x.SessionToken, token, StringComparison.Ordinal));
+    }
+
+    /// <summary>
+    /// The profile text and the state hold the WireGuard private key, and ProgramData is readable
+    /// by every local user. Only SYSTEM and Administrators keep access to the profiles folder (its
+    /// files inherit it) and to the state file; the app and its logon tasks run elevated.
+    /// </summary>
+    private static void RestrictToAdministrators(string path)
+    {
+        if (!OperatingSystem.IsWindows())
+            return;
+
+        var isDirectory = Directory.Exists(path);
+        FileSystemSecurity security = isDirectory ? new DirectorySecurity() : new FileSecurity();
+        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+        {
+            security.AddAccessRule(new FileSystemAccessRule(
+                new SecurityIdentifier(sid, null),
+                FileSystemRights.FullControl,
+                isDirectory ? InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit : InheritanceFlags.None,
+                PropagationFlags.None,
+                AccessControlType.Allow));
+        }
+
+        if (security is DirectorySecurity directorySecurity)
+            new DirectoryInfo(path).SetAccessControl(directorySecurity);
+        else
+            new FileInfo(path).SetAccessControl((FileSecurity)security);
     }
 
     private static void NormalizeStateForPersistence(LocalRuntimeState state)
