@@ -105,7 +105,7 @@ public partial class App : Application
 
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
-            // Non-terminating AppDomain exceptions are only logged and cleaned up. The dialog and
+            // Non-terminating AppDomain exceptions are only logged. The cleanup, dialog and
             // shutdown happen only when the runtime is terminating.
             HandleUnhandledException("AppDomainUnhandledException", e.ExceptionObject as Exception, showMessage: e.IsTerminating, requestShutdown: e.IsTerminating);
         };
@@ -113,8 +113,8 @@ public partial class App : Application
         TaskScheduler.UnobservedTaskException += (_, e) =>
         {
             HandleUnhandledException("TaskSchedulerUnobservedTaskException", e.Exception, showMessage: false, requestShutdown: false);
-            // SetObserved keeps an unobserved task exception from escalating. Shutdown is not
-            // requested for these.
+            // SetObserved keeps an unobserved task exception from escalating. The app keeps
+            // running, so neither cleanup nor shutdown is requested for these.
             e.SetObserved();
         };
 
@@ -470,9 +470,9 @@ public partial class App : Application
 
     private void HandleUnhandledException(string source, Exception? exception, bool showMessage, bool requestShutdown)
     {
-        // Only the first unhandled exception shows the dialog. Later ones are still logged and
-        // still request shutdown.
-        bool firstEntry = Interlocked.Exchange(ref _fatalExceptionHandling, 1) == 0;
+        // Only the first unhandled exception that asks for the dialog shows it. Later ones are
+        // still logged and still request shutdown.
+        bool firstEntry = showMessage && Interlocked.Exchange(ref _fatalExceptionHandling, 1) == 0;
 
         try
         {
@@ -485,7 +485,12 @@ public partial class App : Application
                 ClientLogService.Error("App", source + ": no exception details", null);
             }
 
-            TryEmergencyTunnelCleanup(source);
+            // The tunnels and the kill switch are torn down only when the app is going away; an
+            // exception it survives leaves the connection as it is.
+            if (requestShutdown)
+            {
+                TryEmergencyTunnelCleanup(source);
+            }
 
             if (firstEntry && showMessage)
             {
