@@ -468,8 +468,9 @@ public partial class MainWindow : Window
         while (source is not null)
         {
             // Any Control or Hyperlink on the path up from the clicked element keeps its own focus
-            // behaviour. Only clicks on bare layout or text take focus away.
-            if (source is System.Windows.Controls.Control || source is Hyperlink)
+            // behaviour. The window, scroll viewers and plain item lists are Controls that only hold
+            // the layout, so they don't count. Only clicks on bare layout or text take focus away.
+            if ((source is System.Windows.Controls.Control and not Window and not ScrollViewer && source.GetType() != typeof(ItemsControl)) || source is Hyperlink)
             {
                 return true;
             }
