@@ -639,14 +639,14 @@ public sealed partial class MainViewModel : ObservableObject
             if (_connectedAtUtc is null || !HasActiveTunnel)
                 return string.Empty;
 
-            // The elapsed time is clamped at zero against clock changes. The "hh" format wraps
-            // after 24 hours, so 25 hours shows as 01:00:00.
+            // The elapsed time is clamped at zero against clock changes. Hours are counted in
+            // full, so 25 hours shows as 25:00:00.
             var elapsed = DateTimeOffset.UtcNow - _connectedAtUtc.Value;
 
             if (elapsed < TimeSpan.Zero)
                 elapsed = TimeSpan.Zero;
 
-            return string.Format(Texts["connected_for"], elapsed.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture));
+            return string.Format(Texts["connected_for"], ((int)elapsed.TotalHours).ToString("00", CultureInfo.InvariantCulture) + elapsed.ToString(@"\:mm\:ss", CultureInfo.InvariantCulture));
         }
     }
 

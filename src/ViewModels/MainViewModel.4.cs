@@ -331,8 +331,8 @@ public sealed partial class MainViewModel : ObservableObject
                     await Task.Delay(TimeSpan.FromSeconds(2));
 
                     // The firewall is re-applied before the retry with the same endpoint
-                    // candidates. If that fails, the retry is abandoned and the method returns
-                    // without stopping the transport or lifting the kill switch.
+                    // candidates. If that fails, the retry is abandoned and the kill switch is
+                    // handled as after any other failed start; the transport is already stopped.
                     if (IsKillSwitchEnabled)
                     {
                         var retryFirewallActivateResult = await _killSwitchService.ActivateAsync(
@@ -340,6 +340,7 @@ public sealed partial class MainViewModel : ObservableObject
                             $"openvpn retry transport={resolvedTransportType}; server_id={server.Id}");
                         if (!retryFirewallActivateResult.Success)
                         {
+                            await DeactivateKillSwitchAfterConnectFailureAsync("openvpn retry kill switch refresh failure");
                             StatusMessage = Texts["kill_switch_activation_failed"];
                             RecomputePresentation();
                             ClientLogService.Warn("KillSwitch", "OpenVPN retry blocked because Kill switch refresh failed. Message=" + retryFirewallActivateResult.Message);

@@ -202,10 +202,10 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void SavePreferencesFileOnlySync()
     {
-        var config = BuildConfig();
         Interlocked.Increment(ref _preferencesSaveVersion);
         lock (_preferencesSaveLock)
         {
+            var config = BuildConfig();
             try
             {
                 _configService.SaveSync(config);
