@@ -46,10 +46,10 @@ public sealed partial class MainViewModel : ObservableObject
             }
             DomainMessage = response.Data.Network.Message?.Trim() ?? string.Empty;
 
-            var active = response.Data.Network.ActiveApiBaseUrl?.Trim();
-            if (!string.IsNullOrWhiteSpace(active))
+            var activeApiBaseUrl = response.Data.Network.ActiveApiBaseUrl?.Trim();
+            if (!string.IsNullOrWhiteSpace(activeApiBaseUrl))
             {
-                _config.PrimaryApiBaseUrl = active;
+                _config.PrimaryApiBaseUrl = activeApiBaseUrl;
             }
 
             // The server's fallback list replaces the local one wholesale; the hard-coded base URL

@@ -183,8 +183,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
 
             string resolvedTransportType = ResolveTransportType(server, profileData, requestedTransportType);
-            const string LogScopeLocal = nameof(MainViewModel);
-            ClientLogService.Debug(LogScopeLocal, $"connect attempt resolved transport; correlation_id={connectAttemptId}; requested={requestedTransportType}; resolved={resolvedTransportType}; profile_transport={profileData.Transport?.Type};");
+            ClientLogService.Debug("MainViewModel", $"connect attempt resolved transport; correlation_id={connectAttemptId}; requested={requestedTransportType}; resolved={resolvedTransportType}; profile_transport={profileData.Transport?.Type};");
             if (!IsSupportedTransportType(resolvedTransportType))
             {
                 ClientLogService.Warn("MainViewModel", "Unsupported transport type after profile resolution: " + resolvedTransportType);
@@ -302,8 +301,7 @@ public sealed partial class MainViewModel : ObservableObject
                 string resolvedObfuscationType = ResolveProfileObfuscationType(profileData, resolvedTransportType, requestedObfuscationMode);
                 string resolvedObfuscationLabel = ResolveProfileObfuscationLabel(profileData, resolvedObfuscationType);
                 TransportObfuscationSettings? obf = profileData.OpenVpnProfile.Obfuscation;
-                const string LogScope = nameof(MainViewModel);
-                ClientLogService.Debug(LogScope, $"openvpn profile details; correlation_id={connectAttemptId}; profile.requested_obfuscation={profileData.OpenVpnProfile.RequestedObfuscationMode}; profile.resolved_obfuscation={profileData.OpenVpnProfile.ResolvedObfuscationMode}; profile.obfuscation_type={profileData.OpenVpnProfile.ObfuscationType}; profile.remote_host={profileData.OpenVpnProfile.RemoteHost}; profile.remote_port={profileData.OpenVpnProfile.RemotePort}; profile.ws_host={obf?.WsHost}; profile.ws_path={obf?.WsPath};");
+                ClientLogService.Debug("MainViewModel", $"openvpn profile details; correlation_id={connectAttemptId}; profile.requested_obfuscation={profileData.OpenVpnProfile.RequestedObfuscationMode}; profile.resolved_obfuscation={profileData.OpenVpnProfile.ResolvedObfuscationMode}; profile.obfuscation_type={profileData.OpenVpnProfile.ObfuscationType}; profile.remote_host={profileData.OpenVpnProfile.RemoteHost}; profile.remote_port={profileData.OpenVpnProfile.RemotePort}; profile.ws_host={obf?.WsHost}; profile.ws_path={obf?.WsPath};");
                 openVpnRequest = BuildOpenVpnConnectRequest(
                     profileData,
                     requestedObfuscationMode,
@@ -316,11 +314,11 @@ public sealed partial class MainViewModel : ObservableObject
                     return;
                 }
 
-                var installTunnelStopwatch = System.Diagnostics.Stopwatch.StartNew();
+                var openVpnStartStopwatch = System.Diagnostics.Stopwatch.StartNew();
                 OpenVpnOperationResult openVpnResult = await _openVpnService.ConnectAsync(openVpnRequest);
-                installTunnelStopwatch.Stop();
-                ClientLogService.Info("MainViewModel", $"openvpn/start completed in {installTunnelStopwatch.ElapsedMilliseconds} ms. Success={openVpnResult.Success};");
-                ClientLogService.Debug("MainViewModel", $"connect attempt openvpn result; correlation_id={connectAttemptId}; elapsed_ms={installTunnelStopwatch.ElapsedMilliseconds}; success={openVpnResult.Success}; message={openVpnResult.Message}; diagnostics={openVpnResult.Diagnostics}");
+                openVpnStartStopwatch.Stop();
+                ClientLogService.Info("MainViewModel", $"openvpn/start completed in {openVpnStartStopwatch.ElapsedMilliseconds} ms. Success={openVpnResult.Success};");
+                ClientLogService.Debug("MainViewModel", $"connect attempt openvpn result; correlation_id={connectAttemptId}; elapsed_ms={openVpnStartStopwatch.ElapsedMilliseconds}; success={openVpnResult.Success}; message={openVpnResult.Message}; diagnostics={openVpnResult.Diagnostics}");
                 // Only one retry is made, and only when the helper classifies the failure as
                 // retryable. The tunnel is stopped first and there is a 2 second pause before the
                 // retry.
@@ -348,11 +346,11 @@ public sealed partial class MainViewModel : ObservableObject
                         }
                     }
 
-                    installTunnelStopwatch.Restart();
+                    openVpnStartStopwatch.Restart();
                     openVpnResult = await _openVpnService.ConnectAsync(openVpnRequest);
-                    installTunnelStopwatch.Stop();
-                    ClientLogService.Info("MainViewModel", $"openvpn/start retry completed in {installTunnelStopwatch.ElapsedMilliseconds} ms. Success={openVpnResult.Success};");
-                    ClientLogService.Debug("MainViewModel", $"connect attempt openvpn retry result; correlation_id={connectAttemptId}; elapsed_ms={installTunnelStopwatch.ElapsedMilliseconds}; success={openVpnResult.Success}; message={openVpnResult.Message}; diagnostics={openVpnResult.Diagnostics}");
+                    openVpnStartStopwatch.Stop();
+                    ClientLogService.Info("MainViewModel", $"openvpn/start retry completed in {openVpnStartStopwatch.ElapsedMilliseconds} ms. Success={openVpnResult.Success};");
+                    ClientLogService.Debug("MainViewModel", $"connect attempt openvpn retry result; correlation_id={connectAttemptId}; elapsed_ms={openVpnStartStopwatch.ElapsedMilliseconds}; success={openVpnResult.Success}; message={openVpnResult.Message}; diagnostics={openVpnResult.Diagnostics}");
                 }
                 if (!openVpnResult.Success)
                 {
@@ -374,7 +372,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The displayed IP falls back in this order: the verified exit IP, then the server's
             // published IP, then the pre-connect IP. For example, if verification returned nothing
             // and the profile has no PublicIp, the address from before the tunnel is shown.
-            string connectedIp2 = !string.IsNullOrWhiteSpace(connectedIp)
+            string displayedIp = !string.IsNullOrWhiteSpace(connectedIp)
                 ? connectedIp
                 : (!string.IsNullOrWhiteSpace(profileData.Server.PublicIp) ? profileData.Server.PublicIp : beforeIp);
 
@@ -393,7 +391,7 @@ public sealed partial class MainViewModel : ObservableObject
             OnPropertyChanged(nameof(ObfuscationResolvedText));
             // The expected exit IP prefers the profile's server address over the observed one.
             // Later verification compares against this value.
-            _expectedExitIp = string.IsNullOrWhiteSpace(profileData.Server.PublicIp) ? connectedIp2 : profileData.Server.PublicIp;
+            _expectedExitIp = string.IsNullOrWhiteSpace(profileData.Server.PublicIp) ? displayedIp : profileData.Server.PublicIp;
             _tunnelOnlyMode = false;
             HasActiveTunnel = true;
             _isNetworkCurrentlyAvailable = true;
@@ -411,12 +409,12 @@ public sealed partial class MainViewModel : ObservableObject
             _runtimeState.SelectedServerId = server.Id;
             _runtimeState.CurrentCountry = profileData.Server.CountryName;
             _runtimeState.CurrentCity = server.CityTitle;
-            _runtimeState.CurrentVpnIp = connectedIp2;
+            _runtimeState.CurrentVpnIp = displayedIp;
             _runtimeState.ConnectionStatus = Texts["status_connected"];
             _runtimeState.ConnectedAtUtc = _connectedAtUtc;
 
             CurrentLocationText = JoinLocation(server.CountryTitle, server.CityTitle);
-            CurrentIpText = connectedIp2;
+            CurrentIpText = displayedIp;
             // The tunnel's own address must be allowed through the kill switch. If that fails, the
             // tunnel is torn down, because under the firewall it would carry no traffic.
             if (!await AllowKillSwitchTunnelAddressAsync(resolvedTransportType))
@@ -431,7 +429,7 @@ public sealed partial class MainViewModel : ObservableObject
                 return;
             }
             ClientLogService.Info("MainViewModel", protectedReconnectAttempt ? $"VPN state changed: ProtectedReconnecting -> Connected. Server={server.Id}." : $"VPN state changed: Connecting -> Connected. Server={server.Id}.");
-            ClientLogService.Debug("MainViewModel", $"connect attempt tunnel up; correlation_id={connectAttemptId}; expected_exit_ip={_expectedExitIp}; current_exit_ip={connectedIp2}; transport_type={resolvedTransportType}; used_cached_profile={usedCachedProfile}");
+            ClientLogService.Debug("MainViewModel", $"connect attempt tunnel up; correlation_id={connectAttemptId}; expected_exit_ip={_expectedExitIp}; current_exit_ip={displayedIp}; transport_type={resolvedTransportType}; used_cached_profile={usedCachedProfile}");
 
             // Timers, the watchdog and the server list start before session/start. The tunnel
             // counts as connected even if session registration later fails or is deferred.
@@ -480,24 +478,24 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 string transportFailureMessage = sessionResult.Message ?? "Session start failed.";
                 TransportRuntimeStatus transportStatus = await GetTransportStatusAsync(resolvedTransportType);
-                bool API_DNS_FAILURE = LooksLikeDnsResolutionFailure(transportFailureMessage);
-                bool PHYSICAL_NETWORK_READY = IsPhysicalNetworkReadyForReconnect();
+                bool isApiDnsFailure = LooksLikeDnsResolutionFailure(transportFailureMessage);
+                bool isPhysicalNetworkReady = IsPhysicalNetworkReadyForReconnect();
                 // Keeping the tunnel alive requires the kill switch to be active for this session
                 // and some reason to expect recovery. It also requires some sign that a tunnel
                 // exists. openvpn_tcp counts as such a sign even if the status probe says it is
                 // not running.
-                bool PROTECTED_TRANSPORT_KEEP_ALIVE = IsKillSwitchEnabled
+                bool protectedTransportKeepAlive = IsKillSwitchEnabled
                     && _killSwitchActiveForSession
-                    && (protectedReconnectAttempt || _isProtectedRecoveryActive || !PHYSICAL_NETWORK_READY || API_DNS_FAILURE)
+                    && (protectedReconnectAttempt || _isProtectedRecoveryActive || !isPhysicalNetworkReady || isApiDnsFailure)
                     && (transportStatus.IsRunning || HasActiveTunnel || string.Equals(resolvedTransportType, "openvpn_tcp", StringComparison.OrdinalIgnoreCase));
                 // Tunnel-only mode is used in three cases: the protected keep-alive holds, the API
                 // base URL is local, or the failure is not DNS and the tunnel reports both running
                 // and healthy. In tunnel-only mode the tunnel stays up without a session token,
                 // and heartbeats keep running so recovery can retry later. In every other case the
                 // tunnel is rolled back.
-                if (PROTECTED_TRANSPORT_KEEP_ALIVE
+                if (protectedTransportKeepAlive
                     || IsLocalApiBaseUrl(UsedApiBaseUrl)
-                    || (!API_DNS_FAILURE && transportStatus.IsRunning && transportStatus.IsHealthy))
+                    || (!isApiDnsFailure && transportStatus.IsRunning && transportStatus.IsHealthy))
                 {
                     _tunnelOnlyMode = true;
                     SessionToken = string.Empty;
@@ -510,11 +508,11 @@ public sealed partial class MainViewModel : ObservableObject
                     _heartbeatTimer.Interval = GetActiveHeartbeatInterval();
                     _heartbeatTimer.Start();
 
-                    if (PROTECTED_TRANSPORT_KEEP_ALIVE)
+                    if (protectedTransportKeepAlive)
                     {
                         SetProtectedRecoveryActive(true, "session/start unavailable after tunnel up", server, resolvedTransportType);
                         keepProtectedRecoveryAfterConnect = true;
-                        if (!PHYSICAL_NETWORK_READY)
+                        if (!isPhysicalNetworkReady)
                         {
                             _isNetworkCurrentlyAvailable = false;
                             _lastNetworkUnavailableAtUtc = DateTimeOffset.UtcNow;
@@ -550,20 +548,20 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 string transportFailureMessage = sessionResult.Message ?? "Session start failed.";
                 TransportRuntimeStatus transportStatus = await GetTransportStatusAsync(resolvedTransportType);
-                bool PHYSICAL_NETWORK_READY = IsPhysicalNetworkReadyForReconnect();
+                bool isPhysicalNetworkReady = IsPhysicalNetworkReadyForReconnect();
                 // This is the same keep-alive test as in the transport-failure branch. It also
                 // treats transport-like or DNS-like messages as reasons to keep the firewall and
                 // transport in place rather than rolling back.
-                bool PROTECTED_API_KEEP_ALIVE = IsKillSwitchEnabled
+                bool protectedApiKeepAlive = IsKillSwitchEnabled
                     && _killSwitchActiveForSession
                     && (protectedReconnectAttempt
                         || _isProtectedRecoveryActive
-                        || !PHYSICAL_NETWORK_READY
+                        || !isPhysicalNetworkReady
                         || LooksLikeTransportFailure(transportFailureMessage)
                         || LooksLikeDnsResolutionFailure(transportFailureMessage))
                     && (transportStatus.IsRunning || HasActiveTunnel || string.Equals(resolvedTransportType, "openvpn_tcp", StringComparison.OrdinalIgnoreCase));
 
-                if (PROTECTED_API_KEEP_ALIVE)
+                if (protectedApiKeepAlive)
                 {
                     _tunnelOnlyMode = true;
                     SessionToken = string.Empty;
@@ -574,7 +572,7 @@ public sealed partial class MainViewModel : ObservableObject
                     _lastReportedTxBytes = 0;
 
                     SetProtectedRecoveryBlocked("session/start failed during protected connect; kill switch remains active", server, resolvedTransportType);
-                    if (!PHYSICAL_NETWORK_READY)
+                    if (!isPhysicalNetworkReady)
                     {
                         _isNetworkCurrentlyAvailable = false;
                         _lastNetworkUnavailableAtUtc = DateTimeOffset.UtcNow;

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Runtime.Versioning;
-using RegistryServices = System.Security.AccessControl;
 using WinForms = System.Windows.Forms;
 
 namespace VellaVan.App.ViewModels;
@@ -67,7 +66,7 @@ private async Task ReportTrafficIfNeededAsync(
                     return;
                 }
 
-                if (!force && elapsedSeconds < 60)
+                if (!force && elapsedSeconds < MinTrafficReportIntervalSeconds)
                 {
                     return;
                 }
@@ -78,8 +77,8 @@ private async Task ReportTrafficIfNeededAsync(
             // Examples: the first report sends 0 seconds, or 60 when forced. A forced report 45
             // seconds after the last sends 45. An unforced one never sends less than 60.
             var reportElapsedSeconds = force
-                ? Math.Max(1, elapsedSeconds <= 0 ? 60 : elapsedSeconds)
-                : Math.Max(60, elapsedSeconds);
+                ? Math.Max(1, elapsedSeconds <= 0 ? MinTrafficReportIntervalSeconds : elapsedSeconds)
+                : Math.Max(MinTrafficReportIntervalSeconds, elapsedSeconds);
 
             var trafficType = NormalizeTransportCodeForTraffic(transportType);
 
@@ -103,7 +102,7 @@ private async Task ReportTrafficIfNeededAsync(
                 _lastTrafficReportAtUtc = now;
                 _lastReportedRxBytes = reportRxBytes;
                 _lastReportedTxBytes = reportTxBytes;
-                ApplyTrafficPolicyPolicy(trafficEnvelope.Data?.Policy, transportType);
+                ApplyTrafficPolicy(trafficEnvelope.Data?.Policy, transportType);
             }
             else
             {
@@ -188,7 +187,7 @@ private async Task ReportTrafficIfNeededAsync(
             {
                 await HandleTunnelLossAsync(
                     GetTunnelStoppedUnexpectedMessage(transportType),
-                    showSystemProxyUnexpectedStop: string.Equals(
+                    showLossMessage: string.Equals(
                         transportType,
                         "openvpn_tcp",
                         StringComparison.OrdinalIgnoreCase));
@@ -253,7 +252,7 @@ private async Task ReportTrafficIfNeededAsync(
                         // Не разрываем VPN из-за разовой ошибки backend/control endpoint.
                         if (ShouldShowBackendUiErrorNow() && _heartbeatTransportFailureCount >= 3)
                         {
-                            StatusMessage = "Backend temporarily unreachable. VPN tunnel remains active.";
+                            StatusMessage = BackendUnreachableStatusMessage;
                             OnPropertyChanged(nameof(FooterText));
                         }
                         else
@@ -302,7 +301,7 @@ private async Task ReportTrafficIfNeededAsync(
                 // Traffic is reported before the heartbeat policy is applied. The report may apply
                 // its own policy first, and the heartbeat's policy is applied last.
                 await ReportTrafficIfNeededAsync(tunnelStatus, transportType, force: false);
-                ApplyTrafficPolicyPolicy(envelope.Data?.Traffic?.Policy, transportType);
+                ApplyTrafficPolicy(envelope.Data?.Traffic?.Policy, transportType);
 
                 // Stopping for a temporary limit returns before the failure counter and status
                 // message are reset.
@@ -384,7 +383,7 @@ private async Task ReportTrafficIfNeededAsync(
             // The timestamp is set before the lookup, so a failed lookup still waits a full
             // interval.
             if (!string.IsNullOrWhiteSpace(_expectedExitIp)
-                && DateTimeOffset.UtcNow - _lastTunnelVerifyAt >= TimeSpan.FromSeconds(60))
+                && DateTimeOffset.UtcNow - _lastTunnelVerifyAt >= TimeSpan.FromSeconds(TunnelVerifyIntervalSeconds))
             {
                 _lastTunnelVerifyAt = DateTimeOffset.UtcNow;
 
@@ -409,7 +408,7 @@ private async Task ReportTrafficIfNeededAsync(
                     {
                         await HandleTunnelLossAsync(
                             Texts["tunnel_verify_failed"],
-                            showSystemProxyUnexpectedStop: true);
+                            showLossMessage: true);
 
                         return;
                     }

@@ -481,7 +481,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// The backend throttles on its side; the client only has to stop when the cap blocks
     /// traffic. The limit is only ever set here: the licence status refresh is what lifts it.
     /// </summary>
-    private void ApplyTrafficPolicyPolicy(TrafficPolicyData? policy, string transportType)
+    private void ApplyTrafficPolicy(TrafficPolicyData? policy, string transportType)
     {
         if (policy is null)
         {

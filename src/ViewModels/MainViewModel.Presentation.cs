@@ -517,10 +517,10 @@ namespace VellaVan.App.ViewModels
         private void RefreshServerList()
         {
             var query = (SearchText ?? string.Empty).Trim();
-            IEnumerable<ServerCatalogItem> query2 = _allServers;
+            IEnumerable<ServerCatalogItem> candidates = _allServers;
             if (!string.IsNullOrWhiteSpace(query))
             {
-                query2 = query2.Where(x =>
+                candidates = candidates.Where(x =>
                     x.CountryName.Contains(query, StringComparison.OrdinalIgnoreCase) ||
                     (x.City ?? string.Empty).Contains(query, StringComparison.OrdinalIgnoreCase) ||
                     x.Name.Contains(query, StringComparison.OrdinalIgnoreCase));
@@ -530,13 +530,13 @@ namespace VellaVan.App.ViewModels
             // all servers.
             if (!string.Equals(PreferredTransportMode, "auto", StringComparison.OrdinalIgnoreCase))
             {
-                query2 = query2.Where(x => x.SupportsTransport(PreferredTransportMode));
+                candidates = candidates.Where(x => x.SupportsTransport(PreferredTransportMode));
             }
 
             // The current selection is captured before the groups are rebuilt; the runtime state
             // id is used when nothing is selected yet.
             var selectedId = SelectedServer?.Id ?? _runtimeState.SelectedServerId;
-            var filtered = query2.ToList();
+            var filtered = candidates.ToList();
             CountryGroups.Clear();
 
             // Countries are grouped by id, name and code together and sorted by name ignoring

@@ -349,8 +349,7 @@ public sealed partial class MainViewModel : ObservableObject
                 return $"{Texts["transport_will_use"]}: {Texts["transport_server_auto"]}";
 
             var resolvedTransport = ResolveRequestedTransportType(SelectedServer);
-            var transportText = GetTransportDisplayName(resolvedTransport);
-            return $"{Texts["transport_will_use"]}: {transportText}";
+            return $"{Texts["transport_will_use"]}: {GetTransportDisplayName(resolvedTransport)}";
         }
     }
 
@@ -478,12 +477,11 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private bool ApplyCompatibleObfuscationForContext(ServerCatalogItem? server, string? preferredTransportModeOverride, bool showWarning)
     {
-        var downgradedToNone = false;
         var normalized = NormalizeCompatibleObfuscationPreference(
             _preferredObfuscationMode,
             server,
             preferredTransportModeOverride,
-            out downgradedToNone);
+            out var downgradedToNone);
 
         if (string.Equals(normalized, _preferredObfuscationMode, StringComparison.OrdinalIgnoreCase))
             return false;
@@ -567,19 +565,19 @@ public sealed partial class MainViewModel : ObservableObject
         if (explicitType != "auto" && explicitType != "none")
             return explicitType;
 
-        var transport = profileData.OpenVpnProfile.Obfuscation;
-        if (transport is not null)
+        var obfuscation = profileData.OpenVpnProfile.Obfuscation;
+        if (obfuscation is not null)
         {
-            if (!transport.Enabled || string.Equals(transport.Mode, "off", StringComparison.OrdinalIgnoreCase))
+            if (!obfuscation.Enabled || string.Equals(obfuscation.Mode, "off", StringComparison.OrdinalIgnoreCase))
                 return "none";
 
-            if (!string.IsNullOrWhiteSpace(transport.Type))
+            if (!string.IsNullOrWhiteSpace(obfuscation.Type))
             {
-                var transportType = NormalizeObfuscationPreference(transport.Type);
-                if (transportType == "none")
+                var obfuscationType = NormalizeObfuscationPreference(obfuscation.Type);
+                if (obfuscationType == "none")
                     return "none";
-                if (transportType != "auto" && transportType != "none")
-                    return transportType;
+                if (obfuscationType != "auto" && obfuscationType != "none")
+                    return obfuscationType;
             }
         }
 
@@ -604,9 +602,9 @@ public sealed partial class MainViewModel : ObservableObject
         if (!string.IsNullOrWhiteSpace(profileData.OpenVpnProfile.ObfuscationLabel))
             return profileData.OpenVpnProfile.ObfuscationLabel!;
 
-        var transport = profileData.OpenVpnProfile.Obfuscation;
-        if (!string.IsNullOrWhiteSpace(transport?.Label))
-            return transport!.Label!;
+        var obfuscation = profileData.OpenVpnProfile.Obfuscation;
+        if (!string.IsNullOrWhiteSpace(obfuscation?.Label))
+            return obfuscation!.Label!;
 
         return GetObfuscationDisplayName(resolvedObfuscationType);
     }

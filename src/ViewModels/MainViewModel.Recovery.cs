@@ -526,7 +526,7 @@ public sealed partial class MainViewModel : ObservableObject
         RecomputePresentation();
     }
 
-    private async Task HandleTunnelLossAsync(string message, bool showSystemProxyUnexpectedStop)
+    private async Task HandleTunnelLossAsync(string message, bool showLossMessage)
     {
         if (_handlingTunnelLoss || !HasActiveTunnel)
         {
@@ -562,7 +562,7 @@ public sealed partial class MainViewModel : ObservableObject
                 await ClearActiveConnectionStateAsync(rollbackKillSwitch: false);
                 SetProtectedRecoveryActive(true, "tunnel lost", server, transport);
                 _protectedRecoveryServerId = serverId;
-                StatusMessage = showSystemProxyUnexpectedStop ? message : Texts["protected_recovery_footer"];
+                StatusMessage = showLossMessage ? message : Texts["protected_recovery_footer"];
                 if (IsPhysicalNetworkReadyForReconnect())
                 {
                     _isNetworkCurrentlyAvailable = true;
@@ -582,7 +582,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (autoReconnect)
             {
                 await EnterUnprotectedAutoReconnectWaitAsync(
-                    showSystemProxyUnexpectedStop ? message : Texts["unprotected_auto_reconnect_waiting"],
+                    showLossMessage ? message : Texts["unprotected_auto_reconnect_waiting"],
                     server!,
                     transport,
                     "tunnel lost");
@@ -655,7 +655,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 await HandleTunnelLossAsync(
                     GetTunnelStoppedUnexpectedMessage(transport),
-                    showSystemProxyUnexpectedStop: transport == "openvpn_tcp");
+                    showLossMessage: transport == "openvpn_tcp");
                 return;
             }
 
@@ -726,7 +726,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (stale || overLimit)
         {
             ClientLogService.Warn("MainViewModel", $"OpenVPN passive recovery given up. Stale={stale}; OverTotalLimit={overLimit}; State={signature}; Elapsed={(now - _openVpnPassiveRecoveryStartedAtUtc).TotalSeconds:0} s.");
-            await HandleTunnelLossAsync(GetTunnelStoppedUnexpectedMessage("openvpn_tcp"), showSystemProxyUnexpectedStop: true);
+            await HandleTunnelLossAsync(GetTunnelStoppedUnexpectedMessage("openvpn_tcp"), showLossMessage: true);
             return;
         }
 
