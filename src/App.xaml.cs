@@ -23,7 +23,7 @@ public partial class App : Application
     private bool _isPrimaryInstance;
     private EventWaitHandle? _showRunningInstanceEvent;
     private RegisteredWaitHandle? _showRunningInstanceRegistration;
-    private int _fatalExceptionHandling;
+    private int _fatalErrorDialogShown;
     private int _emergencyTunnelCleanupStarted;
     private int _systemSessionEnding;
 
@@ -205,16 +205,16 @@ public partial class App : Application
 
         base.OnStartup(e);
 
-        MainWindow mainWindow_ = new(startInTray);
-        MainWindow = mainWindow_;
+        MainWindow startupWindow = new(startInTray);
+        MainWindow = startupWindow;
 
         if (startInTray)
         {
             // The window is still shown, but a tray start does not take focus.
-            mainWindow_.ShowActivated = false;
+            startupWindow.ShowActivated = false;
         }
 
-        mainWindow_.Show();
+        startupWindow.Show();
     }
 
     private void RunKillSwitchFailsafeCleanupAndExit()
@@ -472,7 +472,7 @@ public partial class App : Application
     {
         // Only the first unhandled exception that asks for the dialog shows it. Later ones are
         // still logged and still request shutdown.
-        bool firstEntry = showMessage && Interlocked.Exchange(ref _fatalExceptionHandling, 1) == 0;
+        bool isFirstFatalDialog = showMessage && Interlocked.Exchange(ref _fatalErrorDialogShown, 1) == 0;
 
         try
         {
@@ -492,7 +492,7 @@ public partial class App : Application
                 TryEmergencyTunnelCleanup(source);
             }
 
-            if (firstEntry && showMessage)
+            if (isFirstFatalDialog && showMessage)
             {
                 TryShowFatalErrorMessage();
             }

@@ -237,17 +237,17 @@ public partial class MainWindow : Window
             var workArea = GetWorkAreaDip(screen);
             // The minimum size is the work area minus 40, kept between 380 and 460 (and 460 to 560
             // for height). For example, a 1366x728 DIP work area gives a minimum of 460x560.
-            var availableWidth = Math.Max(380, Math.Min(460, workArea.Width - 40));
-            var availableHeight = Math.Max(460, Math.Min(560, workArea.Height - 40));
+            var minWidth = Math.Max(380, Math.Min(460, workArea.Width - 40));
+            var minHeight = Math.Max(460, Math.Min(560, workArea.Height - 40));
 
             // Keep the app usable on small/high-DPI displays without forcing it
             // to overlap the taskbar or extend outside the current monitor.
-            MinWidth = availableWidth;
-            MinHeight = availableHeight;
+            MinWidth = minWidth;
+            MinHeight = minHeight;
             // The maximum leaves a 20 DIP margin but is never below the minimum, so MinWidth <=
             // MaxWidth holds even on a tiny screen.
-            var maxWidth = Math.Max(availableWidth, workArea.Width - 20);
-            var maxHeight = Math.Max(availableHeight, workArea.Height - 20);
+            var maxWidth = Math.Max(minWidth, workArea.Width - 20);
+            var maxHeight = Math.Max(minHeight, workArea.Height - 20);
             var preferredWidth = Math.Min(520, maxWidth);
             var preferredHeight = Math.Min(760, maxHeight);
 
@@ -635,8 +635,8 @@ public partial class MainWindow : Window
     {
         // Closing hides the window to the tray unless the app is really
         // exiting or Windows is shutting down.
-        var appForceClosing = System.Windows.Application.Current is App { IsSystemSessionEnding: true };
-        var isForceClosing = _isSystemShutdown || Environment.HasShutdownStarted || appForceClosing;
+        var isAppSessionEnding = System.Windows.Application.Current is App { IsSystemSessionEnding: true };
+        var isForceClosing = _isSystemShutdown || Environment.HasShutdownStarted || isAppSessionEnding;
         if (!_allowClose && !isForceClosing)
         {
             // The close is cancelled and the window hidden, so the application and VPN session

@@ -71,8 +71,7 @@ public sealed class ConfigService
     public async Task SaveAsync(ClientConfig config)
     {
         Directory.CreateDirectory(_directory);
-        var json = JsonSerializer.Serialize(config, JsonOptions);
-        await File.WriteAllTextAsync(ConfigPath, json).ConfigureAwait(false);
+        await File.WriteAllTextAsync(ConfigPath, JsonSerializer.Serialize(config, JsonOptions)).ConfigureAwait(false);
     }
 
     public void SaveSync(ClientConfig config)

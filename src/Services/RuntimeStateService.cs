@@ -256,8 +256,8 @@ public sealed class RuntimeStateService
                 StringComparer.OrdinalIgnoreCase),
             JsonValueKind.Array => json.EnumerateArray().Select(NormalizeJsonElement).ToList(),
             JsonValueKind.String => json.GetString(),
-            JsonValueKind.Number => json.TryGetInt64(out var intValue)
-                ? intValue
+            JsonValueKind.Number => json.TryGetInt64(out var longValue)
+                ? longValue
                 : json.TryGetDecimal(out var decimalValue) ? decimalValue : json.GetRawText(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,

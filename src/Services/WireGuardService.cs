@@ -209,30 +209,30 @@ public sealed class WireGuardService
             };
         }
 
-        var genKey = await RunProcessAsync(install.WgExePath!, new[] { "genkey" }, 10000).ConfigureAwait(false);
+        var genKeyResult = await RunProcessAsync(install.WgExePath!, new[] { "genkey" }, 10000).ConfigureAwait(false);
         // Output is trimmed so the trailing newline from wg.exe is not part of the key.
-        var privateKey = (genKey.StdOut ?? string.Empty).Trim();
-        if (genKey.ExitCode != 0 || string.IsNullOrWhiteSpace(privateKey))
+        var privateKey = (genKeyResult.StdOut ?? string.Empty).Trim();
+        if (genKeyResult.ExitCode != 0 || string.IsNullOrWhiteSpace(privateKey))
         {
             return new WireGuardKeyPairResult
             {
                 Success = false,
-                ErrorMessage = string.IsNullOrWhiteSpace(genKey.CombinedOutput) ? "Failed to generate WireGuard private key." : genKey.CombinedOutput
+                ErrorMessage = string.IsNullOrWhiteSpace(genKeyResult.CombinedOutput) ? "Failed to generate WireGuard private key." : genKeyResult.CombinedOutput
             };
         }
 
-        var pubKey = await RunProcessWithInputAsync(
+        var pubKeyResult = await RunProcessWithInputAsync(
             install.WgExePath!,
             new[] { "pubkey" },
             privateKey + Environment.NewLine,
             10000).ConfigureAwait(false);
-        var publicKey = (pubKey.StdOut ?? string.Empty).Trim();
-        if (pubKey.ExitCode != 0 || string.IsNullOrWhiteSpace(publicKey))
+        var publicKey = (pubKeyResult.StdOut ?? string.Empty).Trim();
+        if (pubKeyResult.ExitCode != 0 || string.IsNullOrWhiteSpace(publicKey))
         {
             return new WireGuardKeyPairResult
             {
                 Success = false,
-                ErrorMessage = string.IsNullOrWhiteSpace(pubKey.CombinedOutput) ? "Failed to derive WireGuard public key." : pubKey.CombinedOutput
+                ErrorMessage = string.IsNullOrWhiteSpace(pubKeyResult.CombinedOutput) ? "Failed to derive WireGuard public key." : pubKeyResult.CombinedOutput
             };
         }
 
@@ -1531,10 +1531,10 @@ public sealed class WireGuardService
             }
 
             var timedOutStdOut = await stdOutTask.ConfigureAwait(false);
-            var stdErrTimedOut = await stdErrTask.ConfigureAwait(false);
+            var timedOutStdErr = await stdErrTask.ConfigureAwait(false);
             // A timed-out run reports exit code -1 and adds "Timed out." to stderr after killing
             // the process tree.
-            return new ProcessExecutionResult(-1, timedOutStdOut, stdErrTimedOut + Environment.NewLine + "Timed out.");
+            return new ProcessExecutionResult(-1, timedOutStdOut, timedOutStdErr + Environment.NewLine + "Timed out.");
         }
 
         var stdOut = await stdOutTask.ConfigureAwait(false);
@@ -1588,8 +1588,8 @@ public sealed class WireGuardService
             }
 
             var timedOutStdOut = await stdOutTask.ConfigureAwait(false);
-            var stdErrTimedOut = await stdErrTask.ConfigureAwait(false);
-            return new ProcessExecutionResult(-1, timedOutStdOut, stdErrTimedOut + Environment.NewLine + "Timed out.");
+            var timedOutStdErr = await stdErrTask.ConfigureAwait(false);
+            return new ProcessExecutionResult(-1, timedOutStdOut, timedOutStdErr + Environment.NewLine + "Timed out.");
         }
 
         var stdOut = await stdOutTask.ConfigureAwait(false);
